@@ -35,13 +35,14 @@ namespace KrlReader {
     };
 
     /// <summary>
-    /// Extracts the bundled SQL CE files into a temp folder. A file is rewritten only when it is
-    /// missing or its length differs. Returning null for any missing resource or error makes
-    /// FindSqlCe fall back to installed copies.
+    /// Extracts the bundled SQL CE files into a per-user folder, where other users cannot plant
+    /// DLLs. A file is rewritten only when it is missing or its length differs. Returning null for
+    /// any missing resource or error makes FindSqlCe fall back to installed copies.
     /// </summary>
     private static string EnsureEmbeddedSqlCe() {
       try {
-        string dir = Path.Combine(GetSafeTempDir(), "SqlCe35");
+        string localPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        string dir = Path.Combine(localPath, "KRL-Reader", "SqlCe35");
         Directory.CreateDirectory(dir);
         var asm = Assembly.GetExecutingAssembly();
         foreach (var payload in SqlCePayloads) {
