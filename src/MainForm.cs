@@ -137,7 +137,7 @@ namespace KrlReader
             _outBox.BackColor = Color.White;
             Controls.Add(_outBox);
 
-            _outBtn = MakeButton("浏览…", 640, 250, 92, 32, Color.White, Color.FromArgb(0x47, 0x55, 0x69));
+            _outBtn = MakeButton("浏览…", 640, 250, 92, 32, Color.White, Color.FromArgb(71, 85, 105));
             _outBtn.Click += delegate { ChooseOutput(); };
             Controls.Add(_outBtn);
 
@@ -298,9 +298,6 @@ namespace KrlReader
             b.FlatAppearance.BorderColor = Color.FromArgb(205, 218, 235);
             b.BackColor = back;
             b.ForeColor = fore;
-            // BackgroundWorker raises ProgressChanged and RunWorkerCompleted on the UI thread
-            // because it was started from the UI thread, so these handlers can touch controls
-            // directly; only DoWork runs on a pool thread.
             b.Cursor = Cursors.Hand;
             return b;
         }
@@ -456,9 +453,7 @@ namespace KrlReader
                     // The closure captures input and output as the values they had when the button
                     // was pressed, so later edits to the text boxes do not change the running
                     // conversion.
-                    string in_ = input;
-                    string out_ = output;
-                    int count = Converter.Convert(in_, out_, delegate(string msg)
+                    int count = Converter.Convert(input, output, delegate(string msg)
                     {
                         // The percentage is always 0; only the message string is used, and the bar
                         // stays in Marquee style until the work completes.
@@ -471,6 +466,9 @@ namespace KrlReader
                     e.Result = ex;
                 }
             };
+            // BackgroundWorker raises ProgressChanged and RunWorkerCompleted on the UI thread
+            // because it was started from the UI thread, so these handlers can touch controls
+            // directly; only DoWork runs on a pool thread.
             worker.ProgressChanged += delegate(object s, System.ComponentModel.ProgressChangedEventArgs e)
             {
                 string msg = e.UserState as string;
