@@ -25,12 +25,12 @@ namespace KrlReader
                 try
                 {
                     int c = Converter.Convert(input, output, delegate(string msg) { });
-                    System.IO.File.WriteAllText(log, "OK " + c + "\r\n" + output, System.Text.Encoding.UTF8);
+                    File.WriteAllText(log, "OK " + c + "\r\n" + output, System.Text.Encoding.UTF8);
                     Environment.Exit(0);
                 }
                 catch (Exception ex)
                 {
-                    try { System.IO.File.WriteAllText(log, ex.ToString(), System.Text.Encoding.UTF8); } catch { }
+                    try { File.WriteAllText(log, ex.ToString(), System.Text.Encoding.UTF8); } catch { }
                     Environment.Exit(1);
                 }
             }
@@ -39,7 +39,7 @@ namespace KrlReader
             Application.SetCompatibleTextRenderingDefault(false);
             // A single existing path argument, for example from "Open with" or a drop on the exe,
             // preselects that file; anything else starts the form with nothing selected.
-            string file = args.Length == 1 && System.IO.File.Exists(args[0]) ? args[0] : null;
+            string file = args.Length == 1 && File.Exists(args[0]) ? args[0] : null;
             Application.Run(new MainForm(file));
         }
     }
