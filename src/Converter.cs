@@ -423,7 +423,7 @@ namespace KrlReader {
       _bw.Write((uint)0x04034B50);
       _bw.Write((ushort)20);
       // General-purpose bit 11 marks the names as UTF-8.
-      _bw.Write((ushort)0x0800); // UTF-8
+      _bw.Write((ushort)0x0800);
       _bw.Write((ushort)it.Method);
       _bw.Write(it.Time);
       _bw.Write(it.Date);
